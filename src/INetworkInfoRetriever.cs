@@ -9,5 +9,5 @@ namespace Torritix.GalveVex.Plugins;
 public interface INetworkInfoRetriever
 {
     List<Common.CommodityDataCommonFormat> CollectData(CancellationToken cancellationToken);
-    List<(string itemId, uint Index, Torritix.GalveVex.TelemetryData.PhysicalMedium physicalMedium)> GetValidItemIds();
+    List<(string ItemId, uint Index, Torritix.GalveVex.TelemetryData.PhysicalMedium PhysicalMedium)> GetValidItemIds();
 }

@@ -14,6 +14,7 @@ namespace Torritix.GalveVex.Plugins
     using Torritix.GalveVex.TelemetryData;
     using Google.Protobuf.WellKnownTypes;
     using System;
+    using Enum = System.Enum;
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
@@ -120,7 +121,7 @@ namespace Torritix.GalveVex.Plugins
             var res = _retriever.GetValidItemIds().Distinct();
             // Distinct removes only identical tuples. Two entries with the same PnP id but a
             // different medium or index make ToDictionary throw.
-            _commodityMap = res.ToDictionary(device => device.pnpDeviceId, device => Tuple.Create(device.physicalMedium, device.adapterIndex));
+            _commodityMap = res.ToDictionary(device => device.ItemId, device => Tuple.Create(device.PhysicalMedium, device.Index));
 
             return _commodityMap.Keys.ToList();
         }
@@ -392,7 +393,7 @@ namespace Torritix.GalveVex.Plugins
 
                             if (!cancellationToken.IsCancellationRequested)
                             {
-                                progressData.Result = NetworkWrapper.Run(diagnosticInfo.SubTestId, itemIdMappedValue);
+                                progressData.Result = (ResultType)NetworkWrapper.Run(diagnosticInfo.SubTestId, itemIdMappedValue);
                                 progressData.ResultKey = GetMappedResultKey(progressData.Result);
                             }
                             else
@@ -634,7 +635,7 @@ namespace Torritix.GalveVex.Plugins
 
                                     if (!cancellationToken.IsCancellationRequested)
                                     {
-                                        progressData.Result = NetworkWrapper.Run(wlanTest.SubTestId, itemIdMappedValue);
+                                        progressData.Result = (ResultType)NetworkWrapper.Run(wlanTest.SubTestId, itemIdMappedValue);
                                         progressData.ResultKey = GetMappedResultKey(progressData.Result);
                                     }
                                     else
@@ -759,7 +760,7 @@ namespace Torritix.GalveVex.Plugins
                             }
                             if (!cancellationToken.IsCancellationRequested)
                             {
-                                progressData.Result = NetworkWrapper.Run(diagnosticInfo.SubTestId, itemIdMappedValue);
+                                progressData.Result = (ResultType)NetworkWrapper.Run(diagnosticInfo.SubTestId, itemIdMappedValue);
                                 progressData.ResultKey = GetMappedResultKey(progressData.Result);
                             }
                             else

@@ -183,13 +183,13 @@ namespace Torritix.GalveVex.Plugins
                 var networkDataEx = new NetworkDataEx
                 {
                     ItemId = new string(("NetworkAdapter_" + pnpDeviceID).AsSpan()),
-                    CollectionTime = DateTimeOffset.UtcNow
+                    CollectionTime = DateTimeOffset.UtcNow,
+                    // Testable needs both a physical medium listed in the testable table and a
+                    // non-virtual adapter; the same rule filters the result of GetValidItemIds, so the
+                    // two must change together.
+                    IsTestable = _testablePhysicalMedium.ContainsKey(physicalMedium) &&
+                                          ! isVirtual
                 };
-                // Testable needs both a physical medium listed in the testable table and a
-                // non-virtual adapter; the same rule filters the result of GetValidItemIds, so the
-                // two must change together.
-                networkDataEx.IsTestable = _testablePhysicalMedium.ContainsKey(physicalMedium) &&
-                                          ! isVirtual;
 
                 var networkInfo = new NetworkDeviceInfo
                 {
@@ -359,8 +359,8 @@ namespace Torritix.GalveVex.Plugins
                     return;
                 }
 
-                // The mask comes from the last unicast entry, which is not always an IPv4 one.
-                networkInfo.IPv4Mask = unicastIPAddressInformation.Last()?.IPv4Mask.ToString();
+                // The mask comes from the last IPv4 entry, whose address is the one reported below.
+                networkInfo.IPv4Mask = unicastIPAddressInformation.LastOrDefault(x => x.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.IPv4Mask.ToString();
 
                 foreach (var item in unicastIPAddressInformation.Select(x => x.Address))
                 {
@@ -517,10 +517,10 @@ namespace Torritix.GalveVex.Plugins
         {
             using DisposableEnumerable<ManagementObject>? mgmtEnumerable = new
             SmarterWmiHelper("root\\StandardCimv2", "MSFT_NetAdapter").Get();
-            // Returns null, not an empty list, when WMI reports no adapters.
+            // Returns an empty list when WMI reports no adapters.
             if (mgmtEnumerable?.Any() != true)
             {
-                return null;
+                return [];
             }
 
             // Order by InterfaceOperationalStatus, so that up will be first, then down, then the rest.
