@@ -57,9 +57,9 @@ namespace Torritix.GalveVex.Plugins
 
         public override List<DIAGNOSTIC_INFO> GetDiagnostics(string diagType, COMMODITY_TYPE commodityType, string deviceId)
         {
-            // Only wired, wireless and Bluetooth adapters are accepted; any other commodity type
-            // throws before the wrapper is called.
-            if (COMMODITY_TYPE.NIC != commodityType && COMMODITY_TYPE.WLAN != commodityType && COMMODITY_TYPE.Bluetooth != commodityType)
+            // Only wired, wireless, mobile-broadband and Bluetooth adapters are accepted; any other
+            // commodity type throws before the wrapper is called.
+            if (COMMODITY_TYPE.NIC != commodityType && COMMODITY_TYPE.WLAN != commodityType && COMMODITY_TYPE.Bluetooth != commodityType && COMMODITY_TYPE.COMMODITY_NETWORK_WWAN != commodityType)
             {
                 throw new InvalidOperationException($"Invalid commodity type {commodityType}");
             }
@@ -71,6 +71,10 @@ namespace Torritix.GalveVex.Plugins
             if (commodityType.Equals(COMMODITY_TYPE.WLAN))
             {
                 return _wrapper.GetNetworkDiagnostics(NETWORKINTERFACE.WLAN);
+            }
+            if (commodityType.Equals(COMMODITY_TYPE.COMMODITY_NETWORK_WWAN))
+            {
+                return _wrapper.GetNetworkDiagnostics(NETWORKINTERFACE.WWAN);
             }
 
             // The Bluetooth interface is reached only once the guard above has excluded every

@@ -13,7 +13,7 @@ namespace Stubs
         public static void Load(string path)
         {
             FilePath = Path.GetFullPath(path);
-            string state = Path.Combine(Path.GetTempPath(), $"netsh-{Environment.ProcessId}.state");
+            string state = Path.Combine(AppContext.BaseDirectory, "netsh.state");
             Environment.SetEnvironmentVariable("NETSH_STATE", state);
             File.WriteAllText(state, Section("Ssid")?.GetString() ?? string.Empty);
             File.WriteAllText(state + ".log", string.Empty);
