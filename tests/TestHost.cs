@@ -36,7 +36,7 @@ internal static class TestHost
 
     public static JsonArray Adapters(JsonNode machine) => machine["Wmi"]!["root\\StandardCimv2"]!["MSFT_NetAdapter"]!.AsArray();
 
-    public static JsonArray Tests(JsonNode machine, string networkInterface) => machine["NativeTests"]![networkInterface]!.AsArray();
+    public static JsonArray NativeTests(JsonNode machine, string networkInterface) => machine["NativeTests"]![networkInterface]!.AsArray();
 
     /// <summary>Points the stand-ins at the shipped machine file, changed as asked, and creates the plug-in.</summary>
     public static Torritix.GalveVex.Plugins.NetworkDiagnostic Start(Action<JsonNode>? change = null)
