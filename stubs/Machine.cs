@@ -6,13 +6,16 @@ namespace Stubs
 {
     public static class Machine
     {
-        /// <summary>Path of the machine file that every stand-in reads.</summary>
-        public static string FilePath { get; private set; } = "machine.json";
+        /// <summary>The machine file that every stand-in reads, parsed once when it is loaded.</summary>
+        private static JsonElement _root;
 
         /// <summary>Points the stand-ins at a machine file, and puts netsh.exe on its network.</summary>
         public static void Load(string path)
         {
-            FilePath = Path.GetFullPath(path);
+            using (var doc = JsonDocument.Parse(File.ReadAllText(path)))
+            {
+                _root = doc.RootElement.Clone();
+            }
             string state = Path.Combine(AppContext.BaseDirectory, "netsh.state");
             Environment.SetEnvironmentVariable("NETSH_STATE", state);
             File.WriteAllText(state, Section("Ssid")?.GetString() ?? string.Empty);
@@ -27,18 +30,30 @@ namespace Stubs
         }
 
         /// <summary>A top-level entry of the machine file, or null when it has none.</summary>
-        public static JsonElement? Section(string name)
+        public static JsonElement? Section(string name) => Member(_root, name);
+
+        /// <summary>The member of an object section whose name matches, ignoring case, or null.</summary>
+        public static JsonElement? Member(JsonElement? section, string name)
         {
-            using var doc = JsonDocument.Parse(File.ReadAllText(FilePath));
-            return doc.RootElement.TryGetProperty(name, out var value) ? value.Clone() : null;
+            if (section is { ValueKind: JsonValueKind.Object } obj)
+            {
+                foreach (var property in obj.EnumerateObject())
+                {
+                    if (string.Equals(property.Name, name, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return property.Value;
+                    }
+                }
+            }
+            return null;
         }
 
         /// <summary>The entries of an array section (or of one of its members), empty when absent.</summary>
         public static IEnumerable<JsonElement> Items(JsonElement? section, string? member = null)
         {
-            if (section is { ValueKind: JsonValueKind.Object } obj && member != null)
+            if (member != null)
             {
-                section = obj.EnumerateObject().FirstOrDefault(p => string.Equals(p.Name, member, StringComparison.OrdinalIgnoreCase)).Value;
+                section = Member(section, member);
             }
             return section is { ValueKind: JsonValueKind.Array } array ? array.EnumerateArray().ToList() : [];
         }

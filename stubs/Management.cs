@@ -2,7 +2,6 @@
 // device enumeration, with the SDK helpers over them. Both serve the machine file: "Wmi" holds
 // the instances by namespace and class, "Devices" the devices by class GUID.
 using System.Globalization;
-using System.Text.Json;
 using System.Management;
 using Stubs;
 
@@ -45,14 +44,9 @@ namespace Torritix.GalveVex.Sdk.Common.Utilities.Helpers.DeviceEnumeration
         {
         }
 
-        public DisposableEnumerable<ManagementObject> Get()
-        {
-            IEnumerable<JsonElement> instances = Machine.Section("Wmi") is { ValueKind: JsonValueKind.Object } wmi
-                ? wmi.EnumerateObject().Where(n => string.Equals(n.Name, wmiNamespace, StringComparison.OrdinalIgnoreCase)).SelectMany(n => Machine.Items(n.Value, wmiClass))
-                : [];
-            return new(instances.Select(i => new ManagementObject(
+        public DisposableEnumerable<ManagementObject> Get() =>
+            new(Machine.Items(Machine.Member(Machine.Section("Wmi"), wmiNamespace), wmiClass).Select(i => new ManagementObject(
                 i.EnumerateObject().ToDictionary(p => p.Name, p => Machine.ToValue(p.Value), StringComparer.OrdinalIgnoreCase))).ToList());
-        }
     }
 
     public class DeviceInformation
