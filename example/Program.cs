@@ -60,11 +60,24 @@ if (request.CancelAfterSeconds is double seconds)
 }
 
 Console.WriteLine($"== {request.DiagnosticType} diagnostic for {request.Consumer}");
-var results = await plugin.RunDiagnosticAsync<DiagnosticsDatatypeItem<NetworkDiagnosticResult>>(
-    request.ItemIds ?? itemIds, arguments, new ConsoleProgress(), cancel.Token);
+List<DiagnosticsDatatypeItem<NetworkDiagnosticResult>>? results = null;
+try
+{
+    results = await plugin.RunDiagnosticAsync<DiagnosticsDatatypeItem<NetworkDiagnosticResult>>(
+        request.ItemIds ?? itemIds, arguments, new ConsoleProgress(), cancel.Token);
+}
+catch (OperationCanceledException)
+{
+    // A run cancelled before its last device ends this way; the host treats it as cancelled.
+}
 foreach (var invocation in ui.Invocations)
 {
     Console.WriteLine($"UI engine asked: {invocation.IdmName} on {invocation.ItemId} with {string.Join("; ", invocation.Parameters.Select(p => $"{p.Name}={p.Value}"))}");
+}
+if (results is null)
+{
+    Console.WriteLine("== Cancelled: the run was cancelled before its last device, so it gave no results");
+    return 0;
 }
 Console.WriteLine("== Results");
 foreach (var result in results)

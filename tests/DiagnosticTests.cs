@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Stubs;
 using Torritix.GalveVex.DiagnosticResults;
@@ -119,6 +120,33 @@ public class DiagnosticTests
 
         Assert.Equal([ResultType.Pass, ResultType.Skip, ResultType.Skip], updates.Where(u => u.Progress == 100).Select(u => u.Result));
         Assert.Equal((false, "Skipped"), (results.Single().Result.OverallResult.Result, results.Single().Result.OverallResult.ResultString));
+    }
+
+    [Fact]
+    public void TheExampleHost_PrintsACancelledLineWhenTheRunIsCancelledBeforeItsLastDevice()
+    {
+        string machine = MachineFile(m =>
+        {
+            var second = Adapters(m)[4]!;
+            (second["PnPDeviceID"], second["InterfaceOperationalStatus"], second["PermanentAddress"]) = (@"USB\VID_0BDA&PID_8153\1", 1, "00E04C680001");
+        });
+        string request = Path.Combine(Path.GetTempPath(), $"request-{Guid.NewGuid():N}.json");
+        File.WriteAllText(request, """{ "DiagnosticType": "LAN", "Consumer": "UIApplication", "CancelAfterSeconds": 0.6 }""");
+        var output = new StringWriter();
+        TextWriter console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, Assembly.Load("Example").EntryPoint!.Invoke(null, [new[] { machine, request }]));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        Assert.Contains("result=Skip/Skipped", output.ToString());
+        Assert.Contains("== Cancelled:", output.ToString());
+        Assert.DoesNotContain("== Results", output.ToString());
     }
 
     [Fact]

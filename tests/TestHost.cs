@@ -38,14 +38,20 @@ internal static class TestHost
 
     public static JsonArray NativeTests(JsonNode machine, string networkInterface) => machine["NativeTests"]![networkInterface]!.AsArray();
 
-    /// <summary>Points the stand-ins at the shipped machine file, changed as asked, and creates the plug-in.</summary>
-    public static Torritix.GalveVex.Plugins.NetworkDiagnostic Start(Action<JsonNode>? change = null)
+    /// <summary>Writes the shipped machine file, changed as asked, to a file of its own.</summary>
+    public static string MachineFile(Action<JsonNode>? change = null)
     {
         JsonNode machine = JsonNode.Parse(File.ReadAllText(Path.Combine("example", "machine.json")))!;
         change?.Invoke(machine);
         string path = Path.Combine(Path.GetTempPath(), $"machine-{Guid.NewGuid():N}.json");
         File.WriteAllText(path, machine.ToJsonString());
-        Machine.Load(path);
+        return path;
+    }
+
+    /// <summary>Points the stand-ins at the shipped machine file, changed as asked, and creates the plug-in.</summary>
+    public static Torritix.GalveVex.Plugins.NetworkDiagnostic Start(Action<JsonNode>? change = null)
+    {
+        Machine.Load(MachineFile(change));
         return new Torritix.GalveVex.Plugins.NetworkDiagnostic(new Agent());
     }
 
