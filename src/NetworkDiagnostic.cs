@@ -180,11 +180,11 @@ namespace Torritix.GalveVex.Plugins
                 return new List<DiagnosticsDatatypeItem<NetworkDiagnosticResult>>();
             }
             
+            // Each run replaces the requested subtests, so a run with none runs every supported
+            // test instead of the previous run's filter.
+            subTestInfos = arguments.SubTests ?? new List<SubTestInfo>();
             if(arguments.SubTests?.Count > 0)
             {
-                // The requested subtests persist in the field. A later run with no subtests reuses
-                // the previous filter.
-                subTestInfos = arguments.SubTests;
                 _log.Info($"Applied filter on the SubTests");
             }
             _uiEngineInterfaceProxy = arguments.UiEngineInterfaceProxy;
@@ -199,6 +199,7 @@ namespace Torritix.GalveVex.Plugins
                 {
                     // Send a progress update that no device was found
                     SendNoDeviceProgressUpdate(progress, GetTestName(diagnosticType), GetTestKey(diagnosticType), networkDevice.itemId, (int)((deviceIndex * 100.0) / (totalDeviceCount)));
+                    lastOverallProgressReported = (int)((deviceIndex * 100.0) / (totalDeviceCount));
                     _log.Info($"{nameof(RunNetworkDiagAsync)} Device and diagnostic type not matched. {networkDevice.itemId} {testMedium} {_commodityMap[networkDevice.itemId].Item1}");
                     deviceIndex++;
                     continue;
@@ -256,7 +257,7 @@ namespace Torritix.GalveVex.Plugins
             processStartInfo.CreateNoWindow = true;
 
             // Start the process
-            Process process = new Process() { StartInfo = processStartInfo };
+            using Process process = new Process() { StartInfo = processStartInfo };
             process.Start();
 
             // Read the output of the netsh command 
@@ -289,12 +290,14 @@ namespace Torritix.GalveVex.Plugins
                 processStartInfo.CreateNoWindow = true;
 
                 // Start the process
-                Process process = new Process() { StartInfo = processStartInfo };
+                using Process process = new Process() { StartInfo = processStartInfo };
                 process.Start();
+                process.WaitForExit();
                 
                 // Set to automatically connect to the SSID
                 processStartInfo.Arguments = $" wlan set profileparameter name=\"" + quotedSsid + "\" connectionmode=auto";
                 process.Start();
+                process.WaitForExit();
             }
             catch (Exception e)
             {
@@ -339,9 +342,11 @@ namespace Torritix.GalveVex.Plugins
             return await Task.Run(async () =>
             {
                 List<string> testResults = new List<string>();
-                // Cancellation reaches the wrapper only through this flag, and the registration is
-                // disposed when the task body ends. Tests already running in the wrapper are not
+                // Cancellation reaches the wrapper only through this flag, which is cleared first so
+                // an earlier cancelled run does not cancel this one. The registration is disposed
+                // when the task body ends. Tests already running in the wrapper are not
                 // interrupted from here; the loops check the token between tests.
+                NetworkWrapper.SetCancelFlag(false);
                 using var cancelRegistration = cancellationToken.Register(() => NetworkWrapper.SetCancelFlag(true));
                 try
                 {
@@ -367,8 +372,8 @@ namespace Torritix.GalveVex.Plugins
                                 var diagErrorCode = string.Empty;
                                 // A requested subtest key the adapter does not offer is counted as
                                 // Fail in the verdict and reported as NotApplicable. The key match
-                                // here is case-sensitive, while the filter above ignores case.
-                                if (!lanSupportedDiagnosticInfo.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
+                                // ignores case, as the filter above does.
+                                if (!lanSupportedDiagnosticInfo.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                 {
                                     diagErrorCode = "NotSupported";
                                     testResults.Add(GetMappedResultKey(ResultType.Fail));
@@ -445,7 +450,7 @@ namespace Torritix.GalveVex.Plugins
                             foreach (var subTestInfo in subTestInfos)
                             {
                                 var diagErrorCode = string.Empty;
-                                if (!wlanSupportedTests.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
+                                if (!wlanSupportedTests.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                 {
                                     diagErrorCode = "NotSupported";
                                     testResults.Add(GetMappedResultKey(ResultType.Fail));
@@ -503,7 +508,7 @@ namespace Torritix.GalveVex.Plugins
                                 {
                                     // Parameters are read only for the SSID scan test. For every
                                     // other interactive test paramList stays empty.
-                                    var subTestInfo = subTestInfos.SingleOrDefault(x => x.Key == diagnosticInfo.DiagTestKey);
+                                    var subTestInfo = subTestInfos.SingleOrDefault(x => string.Equals(x.Key, diagnosticInfo.DiagTestKey, StringComparison.OrdinalIgnoreCase));
 
                                     // For scan test, get SSID name
                                     if (diagnosticInfo.DiagTestKey.Contains("ssidscantest"))
@@ -710,7 +715,7 @@ namespace Torritix.GalveVex.Plugins
                             foreach (var subTestInfo in subTestInfos)
                             {
                                 var diagErrorCode = string.Empty;
-                                if (!wwanSupportedTests.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
+                                if (!wwanSupportedTests.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                 {
                                     diagErrorCode = "NotSupported";
                                     testResults.Add(GetMappedResultKey(ResultType.Fail));
@@ -734,7 +739,7 @@ namespace Torritix.GalveVex.Plugins
 
                             // SingleOrDefault throws if two requested subtests share this key. It
                             // yields null when none match.
-                            var subTestInfo = subTestInfos.SingleOrDefault(x => x.Key == diagnosticInfo.DiagTestKey);
+                            var subTestInfo = subTestInfos.SingleOrDefault(x => string.Equals(x.Key, diagnosticInfo.DiagTestKey, StringComparison.OrdinalIgnoreCase));
                             if (diagnosticInfo.DiagTestKey.Contains("signalstrengthtest"))
                             {
                                 if (subTestInfos?.Count > 0)
@@ -846,8 +851,9 @@ namespace Torritix.GalveVex.Plugins
                         hasExceptionOccured = false;
                     }
                     // Deletes the Wi-Fi profile named by ssidName. It runs only when a name came
-                    // from the test parameters or from the UI result list.
-                    if (!String.IsNullOrEmpty(ssidName))
+                    // from the test parameters or from the UI result list, and it differs from the
+                    // network the adapter was on before the test, whose profile is the user's own.
+                    if (!String.IsNullOrEmpty(ssidName) && ssidName != existingSSID)
                     {
                         _log.Debug("Deleting the wlan profile created or used..");
                         ProcessStartInfo processStartInfo = new ProcessStartInfo();
@@ -858,8 +864,9 @@ namespace Torritix.GalveVex.Plugins
                         processStartInfo.RedirectStandardError = true;
                         processStartInfo.UseShellExecute = false;
                         processStartInfo.CreateNoWindow = true;
-                        Process process = new Process() { StartInfo = processStartInfo };
+                        using Process process = new Process() { StartInfo = processStartInfo };
                         process.Start();
+                        process.WaitForExit();
                         _log.Debug("Deleting the wlan profile done..");
                         System.Console.WriteLine($"Deleting the SSID profile: " + ssidName);
                     }

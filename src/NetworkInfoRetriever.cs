@@ -277,11 +277,11 @@ namespace Torritix.GalveVex.Plugins
                     bool foundInterface = false;
                     foreach (var item in NetworkInterface.GetAllNetworkInterfaces())
                     {
-                        // The match succeeds when the WMI interface description contains the .NET
-                        // description, ignoring case. Only the first match is parsed, so an
-                        // adapter whose description contains another adapter's description can
-                        // pick up that adapter's data.
-                        if (deviceName.Contains(item.Description, StringComparison.OrdinalIgnoreCase))
+                        // The match succeeds when the WMI interface description equals the .NET
+                        // description, ignoring case, so a second adapter of the same model
+                        // ("... #2") does not pick up the first one's data. Only the first match
+                        // is parsed.
+                        if (deviceName.Equals(item.Description, StringComparison.OrdinalIgnoreCase))
                         {
                             foundInterface = true;
                             ParseNetworkInterface(networkInfo, item);
@@ -301,9 +301,9 @@ namespace Torritix.GalveVex.Plugins
                     }
 
                     using WlanClient client = new WlanClient(_log); // the WlanClientmust be disposed once completed.
-                    // Uses the same containment match against the wireless interfaces. Radio state
+                    // Uses the same equality match against the wireless interfaces. Radio state
                     // stays unset for adapters with no wireless interface.
-                    var nic = client.Interfaces.FirstOrDefault(x => deviceName.Contains(x.InterfaceInfo.InterfaceDescription, StringComparison.OrdinalIgnoreCase));
+                    var nic = client.Interfaces.FirstOrDefault(x => deviceName.Equals(x.InterfaceInfo.InterfaceDescription, StringComparison.OrdinalIgnoreCase));
                     if (nic != null)
                     {
                         // Reads only the first radio entry and treats any state whose name
@@ -399,10 +399,10 @@ namespace Torritix.GalveVex.Plugins
 
             foreach (var item in mgmtEnumerable)
             {
-                // Matches the configuration entry by containment of its Description in the device
-                // name. Every matching entry overwrites the fields before it, but gateways add up
-                // across matches.
-                if (deviceName.Contains(item.GetValueOrDefault<string>("Description"), StringComparison.OrdinalIgnoreCase))
+                // Matches the configuration entry whose Description equals the device name. Every
+                // matching entry overwrites the fields before it, but gateways add up across
+                // matches.
+                if (deviceName.Equals(item.GetValueOrDefault<string>("Description"), StringComparison.OrdinalIgnoreCase))
                 {
                     networkInfo.DHCPEnabled = item.GetValueOrDefault<bool>("DHCPEnabled");
                     networkInfo.IPEnabled = item.GetValueOrDefault<bool>("IPEnabled");

@@ -106,9 +106,9 @@ public class WlanClient : IDisposable
                 IntPtr opcodeValueType = IntPtr.Zero;
                 IntPtr intPtr = IntPtr.Zero;
 
-                // The return code is ignored, so a failed query leaves intPtr zero and the
-                // structure read below works on that pointer.
-                WlanQueryInterface(
+                // A failed query leaves intPtr zero, so it is reported as an error before the
+                // structure is read.
+                int returnResult = WlanQueryInterface(
                     hClientHandle: _wLanClient._clientHandle,
                     pInterfaceGuid: ref InterfaceInfo.InterfaceGuid,
                     opCode: WlanIntfOpcode.RadioState,
@@ -116,6 +116,10 @@ public class WlanClient : IDisposable
                     pdwDataSize: out uint dataSize,
                     ppData: ref intPtr,
                     pWlanOpcodeValueType: opcodeValueType);
+                if (returnResult != 0)
+                {
+                    throw new System.ComponentModel.Win32Exception(returnResult, $"Failed to query the radio state, error = {returnResult}");
+                }
 
                 WlanRadioState result = (WlanRadioState)System.Runtime.InteropServices.Marshal.PtrToStructure(intPtr, typeof(WlanRadioState));
 

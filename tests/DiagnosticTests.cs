@@ -43,13 +43,19 @@ public class DiagnosticTests
     [Fact]
     public async Task Lan_RunsOnlyRequestedSubtestsAndFailsOnAKeyTheAdapterLacks()
     {
-        var (results, updates) = await Run(Start(Instant), NetworkDiagnosticType.LAN, [Wired],
+        var plugin = Start(Instant);
+        var (results, updates) = await Run(plugin, NetworkDiagnosticType.LAN, [Wired],
             subTests: [SubTest("idiag.network.lan.linktest"), SubTest("idiag.network.lan.cabletest")]);
 
         Assert.Equal(["idiag.network.lan.linktest"], updates.Where(u => u.DeviceId == Wired).Select(u => u.TestKey).Distinct());
         Assert.Equal("NotApplicable", updates.Single(u => u.TestKey == "idiag.network.lan.cabletest").ResultKey);
         Assert.False(results.Single().Result.OverallResult.Result);
         Assert.Equal("Failed", results.Single().Result.OverallResult.ResultString);
+
+        // A later run that requests no subtests runs every test, not the last run's filter.
+        (results, updates) = await Run(plugin, NetworkDiagnosticType.LAN, [Wired]);
+        Assert.Equal(3, updates.Count(u => u.Progress == 100 && u.Result == ResultType.Pass));
+        Assert.Equal("Passed", results.Single().Result.OverallResult.ResultString);
     }
 
     [Fact]
@@ -72,6 +78,12 @@ public class DiagnosticTests
         }
         Assert.Contains("wlan delete profile name=Lab", Machine.NetshCommands());
         Assert.Contains("wlan connect name=HomeNet", Machine.NetshCommands());
+
+        // Tested on the network it is already on, the user's own profile stays.
+        (results, _) = await Run(Start(m => { Instant(m); m["Ssid"] = "Lab"; }), NetworkDiagnosticType.WLAN, [Wifi],
+            ui: new uiEngineServerInterfaces("Passed", ["SSIDName:Lab"], []), subTests: [SubTest(ScanTest, ("SSID Name", "Lab"))]);
+        Assert.True(results.Single().Result.OverallResult.Result);
+        Assert.Equal(["wlan show interfaces"], Machine.NetshCommands());
     }
 
     [Fact]
@@ -120,6 +132,11 @@ public class DiagnosticTests
 
         Assert.Equal([ResultType.Pass, ResultType.Skip, ResultType.Skip], updates.Where(u => u.Progress == 100).Select(u => u.Result));
         Assert.Equal((false, "Skipped"), (results.Single().Result.OverallResult.Result, results.Single().Result.OverallResult.ResultString));
+
+        // The next run on the same plug-in is not cancelled by the last one.
+        Machine.Load(MachineFile(Instant));
+        (results, _) = await Run(plugin, NetworkDiagnosticType.LAN, [Wired]);
+        Assert.Equal("Passed", results.Single().Result.OverallResult.ResultString);
     }
 
     [Fact]

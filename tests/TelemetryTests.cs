@@ -43,10 +43,24 @@ public class TelemetryTests
         var loopback = NetworkInterface.GetAllNetworkInterfaces().First(i => i.NetworkInterfaceType == NetworkInterfaceType.Loopback);
         var ipv4 = loopback.GetIPProperties().UnicastAddresses.Last(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
 
-        var records = Start(m => Adapters(m)[0]!["InterfaceDescription"] = $"Software Loopback Interface ({loopback.Description})").CollectData(CancellationToken.None);
+        const string SecondWifi = "Intel(R) Wi-Fi 6 AX201 160MHz #2";
+
+        var records = Start(m =>
+        {
+            var adapters = Adapters(m);
+            adapters[0]!["InterfaceDescription"] = loopback.Description;
+            adapters[4]!["InterfaceDescription"] = $"{loopback.Description} #2";
+            var wifi = adapters[1]!.DeepClone();
+            wifi["InterfaceDescription"] = SecondWifi;
+            adapters.Add(wifi);
+            m["WlanInterfaces"]!.AsArray().Add(new JsonObject { ["InterfaceGuid"] = Guid.NewGuid().ToString(), ["InterfaceDescription"] = SecondWifi, ["RadioState"] = "Off" });
+        }).CollectData(CancellationToken.None);
 
         Assert.Equal([ipv4.Address.ToString()], Property(records[0], "IPv4Address"));
         Assert.Equal([ipv4.IPv4Mask.ToString()], Property(records[0], "IPv4Mask"));
+        // A second adapter of the same model ("... #2") gets its own data, not the first one's.
+        Assert.Equal([""], Property(records[4], "IPv4Address"));
+        Assert.Equal(["False"], Property(records[5], "RadioOn"));
     }
 
     [Fact]
