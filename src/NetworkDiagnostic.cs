@@ -24,7 +24,7 @@ namespace Torritix.GalveVex.Plugins
     using UIEngine;
     using UIEngine.Models;
 
-    [Plugin("{6cc7ab80-b484-4314-945f-518f6b45a9f4}", Name, Version = Version, Description = Description)]
+    [Plugin(Id, Name, Version = Version, Description = Description)]
     public class NetworkDiagnostic : BaseDiagnosticPlugin
     {
         #region Constants
@@ -103,9 +103,9 @@ namespace Torritix.GalveVex.Plugins
             {
                 // A missing or unparsable property leaves the default enum value or 0. Each device
                 // still gets a map entry.
-                Enum.TryParse(x.Properties.FirstOrDefault(p => p.Key.Equals(nameof(CommodityData_NET.PhysicalMedium)))?.Value?.FirstOrDefault(), out PhysicalMedium enumValue);
-                uint.TryParse(x.Properties.FirstOrDefault(p => p.Key.Equals(nameof(CommodityData_NET.AdapterIndex)))?.Value?.FirstOrDefault(), out uint outValue);
-                _commodityMap[x.DeviceItemId] = new Tuple<PhysicalMedium, uint>(enumValue, outValue);
+                Enum.TryParse(x.Properties.FirstOrDefault(p => p.Key.Equals(nameof(CommodityData_NET.PhysicalMedium)))?.Value?.FirstOrDefault(), out PhysicalMedium physicalMedium);
+                uint.TryParse(x.Properties.FirstOrDefault(p => p.Key.Equals(nameof(CommodityData_NET.AdapterIndex)))?.Value?.FirstOrDefault(), out uint adapterIndex);
+                _commodityMap[x.DeviceItemId] = new Tuple<PhysicalMedium, uint>(physicalMedium, adapterIndex);
             }
             return commodityData;
         }
@@ -164,7 +164,7 @@ namespace Torritix.GalveVex.Plugins
                 _ => PhysicalMedium.Unknown
             };
 
-            var datatype = new Torritix.GalveVex.DiagnosticResults.NetworkDiagnosticResult().Metadata.GetDatatypeGuid();
+            var datatype = new NetworkDiagnosticResult().Metadata.GetDatatypeGuid();
             var networkDevices = base.GetDeviceStatus(datatype, itemIDs, progress, GetTestName(diagnosticType), GetTestKey(diagnosticType))
                 .ToList();
 
@@ -204,7 +204,7 @@ namespace Torritix.GalveVex.Plugins
                     deviceIndex++;
                     continue;
                 }
-                results.Add(new(await RunTestAsync(arguments.GetDiagnosticType(), arguments.DiagConsumer, networkDevice.itemId, progress, deviceIndex, totalDeviceCount, cancellationToken), networkDevice.itemId, DateTimeOffset.UtcNow)); ;
+                results.Add(new(await RunTestAsync(arguments.GetDiagnosticType(), arguments.DiagConsumer, networkDevice.itemId, progress, deviceIndex, totalDeviceCount, cancellationToken), networkDevice.itemId, DateTimeOffset.UtcNow));
                 deviceIndex++;
             }
             return results;
@@ -268,8 +268,8 @@ namespace Torritix.GalveVex.Plugins
                 // It returns empty if no line matches.
                 if (line.Contains("SSID"))
                 {
-                    var power = line.Split(':');
-                    return power[1].Trim();//return the SSID 
+                    var fields = line.Split(':');
+                    return fields[1].Trim();//return the SSID 
                 }
             }
             return string.Empty;
@@ -322,7 +322,7 @@ namespace Torritix.GalveVex.Plugins
             var result = new NetworkDiagnosticResult
             {
                 DiagnosticType = diagnosticType,
-                OverallResult = new Torritix.GalveVex.DiagnosticResults.DiagnosticResult { Iteration = 1, TotalIterations = 1, Result = false, ResultString = string.Empty }
+                OverallResult = new DiagnosticResult { Iteration = 1, TotalIterations = 1, Result = false, ResultString = string.Empty }
             };
             // This single instance carries state across all subtests of the device. Fields such as
             // OverallProgress and IsDiagnosticCompleted stay set until they are overwritten.
@@ -355,7 +355,7 @@ namespace Torritix.GalveVex.Plugins
                     RunTestCallback callBack = new RunTestCallback(callbackData);
                     string lastResult = "";
                     string itemIdMappedValue = GetItemIdMappedValue(itemId);
-                    int lanTestId = 0;
+                    int testNumber = 0;
                     if (diagnosticType == NetworkDiagnosticType.LAN)
                     {
                         var lanDiagnostics = NetworkWrapper.GetDiagnostics(GetTestName(diagnosticType), COMMODITY_TYPE.COMMODITY_NETWORK_LAN, itemIdMappedValue);
@@ -384,7 +384,7 @@ namespace Torritix.GalveVex.Plugins
 
                         foreach (var diagnosticInfo in lanDiagnostics)
                         {
-                            lanTestId++;
+                            testNumber++;
                             progressData.StartTime = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow);
                             progressData.TestName = diagnosticInfo.DiagTestName;
                             progressData.TestKey = diagnosticInfo.DiagTestKey;
@@ -416,8 +416,8 @@ namespace Torritix.GalveVex.Plugins
                             // devices through lastOverallProgressReported. For example, with 2
                             // devices and 4 tests, the third test on the second device gives 50 +
                             // (int)(3 / 8.0 * 100) = 50 + 37 = 87.
-                            progressData.OverallProgress = lastOverallProgressReported + (int)((lanTestId) * 1.0 / (lanDiagnostics.Count * totalDeviceCount) * 100.0);
-                            if (lanTestId == lanDiagnostics.Count)
+                            progressData.OverallProgress = lastOverallProgressReported + (int)((testNumber) * 1.0 / (lanDiagnostics.Count * totalDeviceCount) * 100.0);
+                            if (testNumber == lanDiagnostics.Count)
                             {
                                 // The completion flag goes on the last test of a device. The one
                                 // exception is the last device when the sum did not reach exactly
@@ -432,7 +432,7 @@ namespace Torritix.GalveVex.Plugins
                             progress?.Report(progressData.Clone());
                             
                         }
-                        lanTestId = 0;
+                        testNumber = 0;
                         lastOverallProgressReported = progressData.OverallProgress;
                     }
                     // Run Wireless test
@@ -465,10 +465,10 @@ namespace Torritix.GalveVex.Plugins
                             {
                                 continue;
                             }
-                            // Post-increment, so runIndex is zero-based while lanTestId already
+                            // Post-increment, so runIndex is zero-based while testNumber already
                             // counts this test. The progress formulas below therefore use runIndex
                             // + 1.
-                            int runIndex = lanTestId++;
+                            int runIndex = testNumber++;
                             progressData.StartTime = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow);
                             progressData.TestName = diagnosticInfo.DiagTestName;
                             progressData.TestKey = diagnosticInfo.DiagTestKey;
@@ -586,8 +586,8 @@ namespace Torritix.GalveVex.Plugins
                                                 {
                                                     // Takes the text after the first ':' of the entry.
                                                     // Any further ':' in the value is dropped.
-                                                    var power = data.Split(':');
-                                                    ssidName = power[1];
+                                                    var fields = data.Split(':');
+                                                    ssidName = fields[1];
 
                                                     System.Console.WriteLine($"Successfully connected to SSID: {ssidName}");
                                                 }
@@ -626,7 +626,7 @@ namespace Torritix.GalveVex.Plugins
                                         continue;
                                     }
 
-                                    runIndex = lanTestId++;
+                                    runIndex = testNumber++;
                                     progressData.StartTime = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow);
                                     progressData.TestName = wlanTest.DiagTestName;
                                     progressData.TestKey = wlanTest.DiagTestKey;
@@ -653,11 +653,11 @@ namespace Torritix.GalveVex.Plugins
                                     progressData.StatusCode = wlanTest.DiagId;
                                     progressData.Progress = 100;
                                     progressData.OverallProgress = lastOverallProgressReported + (int)((runIndex + 1) * 1.0 / (wlanTestsToRun.Count * totalDeviceCount) * 100.0);
-                                    // lanTestId counts the interactive test plus every
+                                    // testNumber counts the interactive test plus every
                                     // non-interactive test run here. It equals
                                     // wlanTestsToRun.Count only after the last one, which is when
                                     // the completion rule applies.
-                                    if (lanTestId == wlanTestsToRun.Count)
+                                    if (testNumber == wlanTestsToRun.Count)
                                     {
                                         if (!(deviceIndex >= totalDeviceCount &&
                                             progressData.OverallProgress != 100))
@@ -700,7 +700,7 @@ namespace Torritix.GalveVex.Plugins
                             // after it whether it passed or failed.
                             break;
                         }
-                        lanTestId = 0;
+                        testNumber = 0;
                         lastOverallProgressReported = progressData.OverallProgress;
                     }
                     else if (diagConsumer == DiagConsumerEnum.GalveVexWinUI && diagnosticType == NetworkDiagnosticType.WWAN)
@@ -725,7 +725,7 @@ namespace Torritix.GalveVex.Plugins
                         }
                         foreach (var diagnosticInfo in wwanTestsToRun)
                         {
-                            lanTestId++;
+                            testNumber++;
                             progressData.StartTime = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow);
                             progressData.TestName = diagnosticInfo.DiagTestName;
                             progressData.TestKey = diagnosticInfo.DiagTestKey;
@@ -778,9 +778,9 @@ namespace Torritix.GalveVex.Plugins
                             progressData.Duration = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow) - progressData.StartTime;
                             progressData.StatusCode = diagnosticInfo.DiagId;
                             progressData.Progress = 100;
-                            progressData.OverallProgress = lastOverallProgressReported + (int)((lanTestId) * 1.0 / (wwanTestsToRun.Count * totalDeviceCount) * 100.0);
+                            progressData.OverallProgress = lastOverallProgressReported + (int)((testNumber) * 1.0 / (wwanTestsToRun.Count * totalDeviceCount) * 100.0);
 
-                            if (lanTestId == wwanTestsToRun.Count)
+                            if (testNumber == wwanTestsToRun.Count)
                             {
                                 if (!(deviceIndex >= totalDeviceCount &&
                                     progressData.OverallProgress != 100))
@@ -790,7 +790,7 @@ namespace Torritix.GalveVex.Plugins
                             }
                             progress?.Report(progressData.Clone());
                         }
-                        lanTestId = 0;
+                        testNumber = 0;
                         lastOverallProgressReported = progressData.OverallProgress;
                     }
                 }
