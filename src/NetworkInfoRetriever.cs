@@ -75,20 +75,20 @@ namespace Torritix.GalveVex.Plugins
                             break;
                     }
 
-                    CommodityDataCommonFormat one = CommodityDataCommonFormat.GetCommonType(new NetworkDiagnosticResult().Metadata,
+                    CommodityDataCommonFormat commonData = CommodityDataCommonFormat.GetCommonType(new NetworkDiagnosticResult().Metadata,
                                                                                             net.Info,
                                                                                             net.ItemId,
                                                                                             net.IsTestable,
                                                                                             commodityType);
 
-                    commonList.Add(one);
+                    commonList.Add(commonData);
                 }
 
                 return commonList;
             }
             catch (Exception ex)
             {
-                _log.Error("Failure executing the Network Telemetry Data Collection.").Debug(ex);
+                _log.Error(NetworkDiagnostic.CollectErrorMessage).Debug(ex);
                 return [];
             }
         }
@@ -135,7 +135,7 @@ namespace Torritix.GalveVex.Plugins
                         }
                         else
                         {
-                            _log.Error("Failure during the Network diagnostic").Debug("GetAllNetworkInfo: Unable to get " + adapterValue + " networkInfo from , skipping to next.");
+                            _log.Error(NetworkDiagnostic.ErrorMessage).Debug("GetAllNetworkInfo: Unable to get " + adapterValue + " networkInfo from , skipping to next.");
                         }
                     }
                 }
@@ -154,14 +154,12 @@ namespace Torritix.GalveVex.Plugins
         {
             try
             {
-                string name = adapterObj.GetValueOrDefault<string>("InterfaceName");
                 bool isVirtual = adapterObj.GetValueOrDefault<bool>("Virtual");
                 uint interfaceType = adapterObj.GetValueOrDefault<uint>("InterfaceType");
 
                 // ReSharper disable once UnusedVariable
                 int isMediaConnected = adapterObj.GetValueOrDefault<int>("MediaConnectState");
                 string pnpDeviceID = adapterObj.GetValueOrDefault<string>("PnPDeviceID");
-                DateTime driverDate = driverObj.DriverDate;
                 string address = adapterObj.GetValueOrDefault<string>("PermanentAddress");
                 // Inserts a colon after every two characters of the permanent address; the loop
                 // bound is re-read each pass because every insert lengthens the string. Example:
@@ -182,7 +180,7 @@ namespace Torritix.GalveVex.Plugins
 
                 var networkDataEx = new NetworkDataEx
                 {
-                    ItemId = new string(("NetworkAdapter_" + pnpDeviceID).AsSpan()),
+                    ItemId = "NetworkAdapter_" + pnpDeviceID,
                     CollectionTime = DateTimeOffset.UtcNow,
                     // Testable needs both a physical medium listed in the testable table and a
                     // non-virtual adapter; the same rule filters the result of GetValidItemIds, so the
@@ -248,7 +246,7 @@ namespace Torritix.GalveVex.Plugins
             }
             catch (Exception exception)
             {
-                _log.Error("Failure during the Network diagnostic").Debug(exception);
+                _log.Error(NetworkDiagnostic.ErrorMessage).Debug(exception);
                 return null;
             }
         }
@@ -409,24 +407,20 @@ namespace Torritix.GalveVex.Plugins
 
                     string? leaseExpires = item.GetValueOrDefault<string>("DHCPLeaseExpires");
                     // An empty lease time yields a null timestamp rather than a failed conversion.
-                    Timestamp? ts = string.IsNullOrEmpty(leaseExpires) ? null : Timestamp.FromDateTime(leaseExpires.ConvertToUtcDateTime());
-
-                    networkInfo.DHCPLeaseExpiryDataTime = ts;
+                    networkInfo.DHCPLeaseExpiryDataTime = string.IsNullOrEmpty(leaseExpires) ? null : Timestamp.FromDateTime(leaseExpires.ConvertToUtcDateTime());
 
                     string? leaseObtained = item.GetValueOrDefault<string>("DHCPLeaseObtained");
 
-                    Timestamp? ts1 = string.IsNullOrEmpty(leaseObtained) ? null : Timestamp.FromDateTime(leaseObtained.ConvertToUtcDateTime());
-
-                    networkInfo.DHCPLeaseObtainedDateTime = ts1;
+                    networkInfo.DHCPLeaseObtainedDateTime = string.IsNullOrEmpty(leaseObtained) ? null : Timestamp.FromDateTime(leaseObtained.ConvertToUtcDateTime());
 
                     networkInfo.DHCPServer = item.GetValueOrDefault<string>("DHCPServer");
 
                     networkInfo.HasDHCPServer = !string.IsNullOrEmpty(networkInfo.DHCPServer);
-                    var tmpStringArray = item.Properties["DefaultIPGateway"].Value as string[];
+                    var gateways = item.Properties["DefaultIPGateway"].Value as string[];
 
-                    if (tmpStringArray != null)
+                    if (gateways != null)
                     {
-                        foreach (string s in tmpStringArray)
+                        foreach (string s in gateways)
                         {
                             networkInfo.Gateway.Add(s);
                         }
