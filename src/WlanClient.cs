@@ -22,12 +22,12 @@ public class WlanClient : IDisposable
         _log = log;
         
         // Call the api to get the handle for it.
-        uint ReturnResult = WlanOpenHandle(1u, IntPtr.Zero, out _negotiatedVersion, out _clientHandle);
+        uint returnResult = WlanOpenHandle(1u, IntPtr.Zero, out _negotiatedVersion, out _clientHandle);
         // A failed open is only logged, leaving the handle zero, so later calls run against a zero
         // handle instead of throwing here.
-        if(ReturnResult != 0)
+        if(returnResult != 0)
         {
-            _log.Error("Failure during the collection of WlanOpenHandle").Debug($"Failed to obtain handle for wireless connection information, error = {ReturnResult}");
+            _log.Error("Failure during the collection of WlanOpenHandle").Debug($"Failed to obtain handle for wireless connection information, error = {returnResult}");
         }
     }
 
@@ -104,9 +104,9 @@ public class WlanClient : IDisposable
             get
             {
                 IntPtr opcodeValueType = IntPtr.Zero;
-                IntPtr intPtr = IntPtr.Zero;
+                IntPtr pData = IntPtr.Zero;
 
-                // A failed query leaves intPtr zero, so it is reported as an error before the
+                // A failed query leaves pData zero, so it is reported as an error before the
                 // structure is read.
                 int returnResult = WlanQueryInterface(
                     hClientHandle: _wLanClient._clientHandle,
@@ -114,18 +114,18 @@ public class WlanClient : IDisposable
                     opCode: WlanIntfOpcode.RadioState,
                     pReserved: IntPtr.Zero,
                     pdwDataSize: out uint dataSize,
-                    ppData: ref intPtr,
+                    ppData: ref pData,
                     pWlanOpcodeValueType: opcodeValueType);
                 if (returnResult != 0)
                 {
                     throw new System.ComponentModel.Win32Exception(returnResult, $"Failed to query the radio state, error = {returnResult}");
                 }
 
-                WlanRadioState result = (WlanRadioState)System.Runtime.InteropServices.Marshal.PtrToStructure(intPtr, typeof(WlanRadioState));
+                WlanRadioState result = (WlanRadioState)System.Runtime.InteropServices.Marshal.PtrToStructure(pData, typeof(WlanRadioState));
 
                 // Memory allocated by the API is freed here after the value is copied into the
                 // returned struct.
-                WlanFreeMemory(intPtr);
+                WlanFreeMemory(pData);
 
                 return result;
             }
